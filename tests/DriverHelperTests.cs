@@ -4,8 +4,9 @@ namespace RenveVo.Setup.DriverHelper.Tests;
 
 public class RemovalTests
 {
-    private const string MatchingInf = "[Version]\nProvider=\"" + WindowsFolder.Provider + "\"\n[Devices]\n%Vdd%=Vdd," +
-                                       WindowsFolder.HardwareId + "\n";
+    private const string HardwareId = @"Root\Parsec\VDA";
+    private const string Provider = "Parsec Cloud, Inc.";
+    private const string MatchingInf = "[Version]\nProvider=\"" + Provider + "\"\n[Devices]\n%Vdd%=Vdd," + HardwareId + "\n";
 
     [Fact]
     public void RemovesExactlyThePackagesThatNameBothTheHardwareIdAndTheProvider()
@@ -13,8 +14,8 @@ public class RemovalTests
         using var windows = new WindowsFolder();
         windows.AddInf("oem3.inf", MatchingInf);
         windows.AddInf("oem12.inf", MatchingInf.ToLowerInvariant());
-        windows.AddInf("oem4.inf", "[Devices]\n%Other%=Other," + WindowsFolder.HardwareId + "\n");
-        windows.AddInf("oem5.inf", "[Version]\nProvider=\"" + WindowsFolder.Provider + "\"\n");
+        windows.AddInf("oem4.inf", "[Devices]\n%Other%=Other," + HardwareId + "\n");
+        windows.AddInf("oem5.inf", "[Version]\nProvider=\"" + Provider + "\"\n");
 
         var (exitCode, output, error) = windows.Run("--REMOVE-PARSEC-VDD");
 

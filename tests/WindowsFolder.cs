@@ -11,9 +11,6 @@ namespace RenveVo.Setup.DriverHelper.Tests;
 /// </summary>
 internal sealed class WindowsFolder : IDisposable
 {
-    public const string HardwareId = @"Root\Parsec\VDA";
-    public const string Provider = "Parsec Cloud, Inc.";
-
     public string Root { get; } = Directory.CreateTempSubdirectory("driver-helper-").FullName;
 
     public string Registry => Path.Combine(Root, "registry");
