@@ -161,7 +161,7 @@ namespace RenveVo.Setup.DriverHelper
                 return ErrorDriverStillPresent;
             }
 
-            // Windows may retain loaded driver files until the next boot. If the old UserModeDriverFramework
+            // Windows may retain loaded driver files until the next boot. If the old UMDF
             // DLL still exists, do not present a false complete result to the installer.
             if (bestReturnCode != 0 || File.Exists(GetVddUmdfFilePath()))
             {
